@@ -114,7 +114,7 @@ namespace JalveVio
             Config.SettingChanged -= OnSettingChanged;
             // Removes every patch made under this plugin's Harmony id. _harmony is null if Awake
             // never got that far.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using JalveVio.Mage.Patches;
-using JalveVio.Module;
 using HarmonyLib;
 
 namespace JalveVio.Mage

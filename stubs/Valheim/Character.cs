@@ -1,0 +1,260 @@
+// Stand-in for Valheim's characters (Character, Humanoid, Player): health, levels, eitr, status
+// effects and skills, equipment and attacks, the local player's food, messages, crafting checks,
+// controls and teleporting. Movement is a plain step along the move direction; nothing is
+// animated.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Character : MonoBehaviour
+{
+    public enum Faction
+    {
+        Players,
+        AnimalsVeg,
+        ForestMonsters,
+        Undead,
+        Demon,
+        MountainMonsters,
+        SeaMonsters,
+        PlainsMonsters,
+        Boss
+    }
+
+    private static readonly List<Character> s_characters = new List<Character>();
+
+    public string m_name = "";
+    public Faction m_faction = Faction.ForestMonsters;
+    public bool m_boss;
+    public string m_bossEvent = "";
+    public string m_defeatSetGlobalKey = "";
+    public float m_health = 10f;
+    public float m_speed = 2f;
+    public float m_walkSpeed = 1.6f;
+    public float m_runSpeed = 4f;
+    public float m_regenAllHPTime = 3600f;
+    public Transform m_eye;
+    public EffectList m_deathEffects = new EffectList();
+    public EffectList m_critHitEffects = new EffectList();
+    public Action m_onDeath;
+    public Action<float, Character> m_onDamaged;
+
+    protected ZNetView m_nview;
+    protected SEMan m_seman;
+    protected Vector3 m_moveDir;
+    protected Vector3 m_lookDir = Vector3.forward;
+    protected bool m_run;
+    private HitData m_lastHit;
+    private float m_maxAirAltitude;
+    private float m_staggerTimer;
+
+    protected virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_seman = new SEMan(this);
+        s_characters.Add(this);
+        SetupMaxHealth();
+        if (GetHealth() <= 0f && !m_nview.GetZDO().GetBool("dead"))
+        {
+            SetHealth(GetMaxHealth());
+        }
+    }
+
+    protected virtual void OnDestroy()
+    {
+        s_characters.Remove(this);
+    }
+
+    protected virtual void Update()
+    {
+        float dt = Time.deltaTime;
+        m_seman.Update(dt);
+        m_staggerTimer -= dt;
+        UpdateMotion();
+    }
+
+    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
+    {
+        foreach (Character character in s_characters)
+        {
+            if (Vector3.Distance(character.transform.position, point) < radius)
+            {
+                characters.Add(character);
+            }
+        }
+    }
+
+    public static List<Character> GetAllCharacters() => s_characters;
+
+    public virtual bool IsPlayer() => false;
+
+    public bool IsDead() => m_nview.IsValid() && m_nview.GetZDO().GetBool("dead");
+
+    public bool IsTamed()
+    {
+        Tameable tameable = GetComponent<Tameable>();
+        return tameable != null && tameable.IsTamed();
+    }
+
+    public bool IsBoss() => m_boss;
+
+    public virtual bool InAttack() => false;
+
+    public bool IsStaggering() => m_staggerTimer > 0f;
+
+    /// <summary>Knocks the character off balance for a second.</summary>
+    public void Stagger(Vector3 forceDirection)
+    {
+        m_staggerTimer = 1f;
+    }
+
+    public int GetLevel() => m_nview.GetZDO().GetInt("level", 1);
+
+    public void SetLevel(int level)
+    {
+        m_nview.GetZDO().Set("level", level);
+        SetupMaxHealth();
+        SetHealth(GetMaxHealth());
+    }
+
+    public float GetHealth() => m_nview.GetZDO().GetFloat("health");
+
+    public void SetHealth(float health) => m_nview.GetZDO().Set("health", Mathf.Min(health, GetMaxHealth()));
+
+    public float GetMaxHealth() => m_nview.GetZDO().GetFloat("max_health", m_health);
+
+    public void SetMaxHealth(float health)
+    {
+        m_nview.GetZDO().Set("max_health", health);
+        if (GetHealth() > health)
+        {
+            SetHealth(health);
+        }
+    }
+
+    /// <summary>Each level adds the base health again.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SetupMaxHealth()
+    {
+        SetMaxHealth(m_health * GetLevel());
+    }
+
+    public void Heal(float hp, bool showText = true)
+    {
+        if (!IsDead())
+        {
+            SetHealth(Mathf.Min(GetHealth() + hp, GetMaxHealth()));
+        }
+    }
+
+    /// <summary>Status effects see the hit first; what is left comes off the health.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (IsDead())
+        {
+            return;
+        }
+        m_lastHit = hit;
+        m_seman.OnDamaged(hit, hit.GetAttacker());
+        float damage = hit.GetTotalDamage();
+        SetHealth(GetHealth() - damage);
+        m_onDamaged?.Invoke(damage, hit.GetAttacker());
+        if (GetHealth() <= 0f)
+        {
+            OnDeath();
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDeath()
+    {
+        m_nview.GetZDO().Set("dead", true);
+        m_deathEffects.Create(transform.position, transform.rotation, transform);
+        m_onDeath?.Invoke();
+        CharacterDrop drop = GetComponent<CharacterDrop>();
+        if (drop != null)
+        {
+            drop.OnDeath();
+        }
+        ZNetScene.instance.Destroy(gameObject);
+    }
+
+    /// <summary>Steps the character along its move direction; the game's physics are not rebuilt.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateMotion()
+    {
+        if (m_moveDir.sqrMagnitude > 0.0001f && !IsDead())
+        {
+            float speed = m_run ? m_runSpeed : m_speed;
+            transform.position += Vector3.ClampMagnitude(m_moveDir, 1f) * speed * Time.deltaTime;
+        }
+    }
+
+    public Vector3 GetCenterPoint() => transform.position + transform.up * 1f;
+
+    public float GetRadius() => 0.5f;
+
+    public SEMan GetSEMan() => m_seman;
+
+    public virtual float GetSkillFactor(Skills.SkillType skill) => 0f;
+
+    public virtual float GetSkillLevel(Skills.SkillType skill) => 0f;
+
+    /// <summary>A roll between a floor that rises with the skill and 1; at full skill it is 1.</summary>
+    public float GetRandomSkillFactor(Skills.SkillType skill)
+    {
+        return UnityEngine.Random.Range(Mathf.Lerp(0.4f, 1f, GetSkillFactor(skill)), 1f);
+    }
+
+    public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+    }
+
+    public virtual float GetEitr() => 0f;
+
+    public virtual float GetMaxEitr() => 0f;
+
+    public virtual bool HaveEitr(float amount = 0f) => GetEitr() >= amount;
+
+    public virtual void UseEitr(float eitr)
+    {
+    }
+
+    public virtual void AddEitr(float eitr)
+    {
+    }
+
+    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
+
+    public void SetLookDir(Vector3 dir, float transitionTime = 0f)
+    {
+        dir.y = 0f;
+        if (dir.sqrMagnitude > 0.0001f)
+        {
+            m_lookDir = dir.normalized;
+            transform.rotation = Quaternion.LookRotation(m_lookDir);
+        }
+    }
+
+    /// <summary>The ship under the character's feet, found by a short ray down.</summary>
+    public Ship GetStandingOnShip()
+    {
+        Vector3 from = transform.position + Vector3.up * 0.5f;
+        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, 1.5f, ~0, QueryTriggerInteraction.Ignore))
+        {
+            return hit.collider.GetComponentInParent<Ship>();
+        }
+        return null;
+    }
+
+    /// <summary>Only the local player sees a message.</summary>
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool logToConsole = false)
+    {
+        if (this == Player.m_localPlayer && MessageHud.instance != null)
+        {
+            MessageHud.instance.ShowMessage(type, msg);
+        }
+    }
+}
