@@ -171,7 +171,16 @@ public class Character : MonoBehaviour
     private void OnDeath()
     {
         m_nview.GetZDO().Set("dead", true);
-        m_deathEffects.Create(transform.position, transform.rotation, transform);
+        LevelEffects levels = GetComponentInChildren<LevelEffects>();
+        foreach (GameObject effect in m_deathEffects.Create(transform.position, transform.rotation, transform))
+        {
+            Ragdoll ragdoll = effect.GetComponent<Ragdoll>();
+            if (ragdoll != null && levels != null)
+            {
+                levels.GetColorChanges(out float hue, out float saturation, out float value);
+                ragdoll.Setup(hue, saturation, value);
+            }
+        }
         m_onDeath?.Invoke();
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null)

@@ -1,6 +1,6 @@
 // Stand-in for Valheim's humanoids (Humanoid): an inventory, the equipped items and their looks
 // (through VisEquipment), and attacks with the current weapon that trigger after a moment and end
-// a moment later.
+// a moment later; an attack's clip opens with its Speed event at the normal pace.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -125,6 +125,11 @@ public class Humanoid : Character
         m_currentAttack = attack;
         m_attackTime = 0f;
         m_attackTriggered = false;
+        CharacterAnimEvent animEvent = GetComponentInChildren<CharacterAnimEvent>();
+        if (animEvent != null)
+        {
+            animEvent.Speed(1f);
+        }
         return true;
     }
 

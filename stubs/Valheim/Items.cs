@@ -254,8 +254,9 @@ public class Attack
     private float GetLevelDamageFactor() => 1f + Mathf.Max(0, m_character.GetLevel() - 1) * 0.5f;
 
     /// <summary>
-    /// A melee swing hits every other living character within reach in front of the attacker;
-    /// other attack types spawn what they spawn on trigger.
+    /// A melee swing hits every other living character within reach in front of the attacker, and
+    /// the first building piece straight ahead within reach; other attack types spawn what they
+    /// spawn on trigger.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
@@ -289,6 +290,16 @@ public class Attack
                 m_character.GetSEMan().ModifyAttack(m_weapon.m_shared.m_skillType, ref hit);
                 target.Damage(hit);
                 m_hitEffect.Create(hit.m_point, Quaternion.identity);
+            }
+            if (Physics.Raycast(body.position + Vector3.up * m_attackHeight, body.forward, out RaycastHit pieceHit, m_attackRange, LayerMask.GetMask("piece")))
+            {
+                WearNTear piece = pieceHit.collider.GetComponentInParent<WearNTear>();
+                if (piece != null)
+                {
+                    var hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = pieceHit.point, m_dir = body.forward };
+                    hit.SetAttacker(m_character);
+                    piece.Damage(hit);
+                }
             }
         }
         else if (m_spawnOnTrigger != null)
