@@ -39,9 +39,9 @@ namespace JalveVio.Blades
 
         /// <summary>
         /// Reads the sword model under a blade holder: the world direction from the grip (the
-        /// holder's position) to the tip along the mesh's longest axis, the normal of its flat
-        /// side along the thinnest axis, and the grip-to-tip length. False when the holder has no
-        /// mesh.
+        /// holder's position) to the tip, the far end of the mesh's longest axis, the normal of its
+        /// flat side along the thinnest axis, and the grip-to-tip length. False when the holder has
+        /// no mesh.
         /// </summary>
         internal static bool SwordAxes(Transform child, out Vector3 direction, out Vector3 flat, out float spread)
         {
@@ -74,19 +74,18 @@ namespace JalveVio.Blades
             Vector3 other = mesh.TransformPoint(bounds.center - along);
             // The tip is the end of the blade further from the grip.
             Vector3 tip = Vector3.Distance(end, grip) >= Vector3.Distance(other, grip) ? end : other;
-            Vector3 back = tip == end ? other : end;
-            direction = (tip - back).normalized;
+            direction = (tip - grip).normalized;
             Vector3 side = Vector3.zero;
             side[thinnest] = 1f;
             flat = mesh.TransformDirection(side).normalized;
-            spread = Vector3.Dot(tip - grip, direction);
+            spread = Vector3.Distance(grip, tip);
             return true;
         }
 
         /// <summary>
-        /// The frame the sheathed pair lies in: the character's right and up, and forward pointing
-        /// out of its back, with the swords crossing at the back joint. False without the
-        /// character or the joint.
+        /// The frame the sheathed pair lies in: the character's own right, up and forward, so the
+        /// pair lies square on the back whatever the back joint's bone turns, with the swords
+        /// crossing at the back joint. False without the character or the joint.
         /// </summary>
         internal static bool BackFrame(VisEquipment equipment, Transform joint, out Vector3 right, out Vector3 up, out Vector3 forward, out Vector3 cross)
         {
@@ -102,7 +101,7 @@ namespace JalveVio.Blades
             Transform body = equipment.transform;
             right = body.right;
             up = body.up;
-            forward = -body.forward;
+            forward = body.forward;
             cross = joint.position;
             return true;
         }
