@@ -1,6 +1,6 @@
 // Stand-in for Valheim's creature brains (BaseAI, MonsterAI, Tameable, Procreation): a creature
-// picks the nearest enemy in view, walks to it and attacks with its weapon at the weapon's pace;
-// a tame one follows whoever commands it, eats what it is fed, and regenerates over time.
+// picks the nearest enemy in view, walks to it and attacks with its weapon at the weapon's pace,
+// and calms down once nothing is left to fight; a tame one follows whoever commands it, eats what it is fed, and regenerates over time.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -9,6 +9,7 @@ using UnityEngine;
 public class BaseAI : MonoBehaviour
 {
     private const float RegenInterval = 2f;
+    private const float CalmSeconds = 5f;
 
     public float m_viewRange = 20f;
 
@@ -18,6 +19,7 @@ public class BaseAI : MonoBehaviour
     protected bool m_alerted;
     private float m_timeSinceHurt = 99999f;
     private float m_regenTimer;
+    private float m_calmTimer;
 
     protected virtual void Awake()
     {
@@ -36,6 +38,17 @@ public class BaseAI : MonoBehaviour
         m_timeSinceHurt += dt;
         UpdateRegeneration(dt);
         UpdateAI(dt);
+        UpdateCalm(dt);
+    }
+
+    /// <summary>An alerted creature calms down after a few seconds with nothing to fight.</summary>
+    private void UpdateCalm(float dt)
+    {
+        m_calmTimer = m_targetCreature != null ? 0f : m_calmTimer + dt;
+        if (m_calmTimer > CalmSeconds)
+        {
+            m_alerted = false;
+        }
     }
 
     protected virtual void UpdateAI(float dt)
@@ -75,7 +88,11 @@ public class BaseAI : MonoBehaviour
         }
     }
 
-    public void Alert() => m_alerted = true;
+    public void Alert()
+    {
+        m_alerted = true;
+        m_calmTimer = 0f;
+    }
 
     public bool IsAlerted() => m_alerted;
 

@@ -238,11 +238,11 @@ public class Character : MonoBehaviour
         }
     }
 
-    /// <summary>The ship under the character's feet, found by a short ray down.</summary>
+    /// <summary>The ship under the character's feet, found by a short ray down that passes through characters.</summary>
     public Ship GetStandingOnShip()
     {
         Vector3 from = transform.position + Vector3.up * 0.5f;
-        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, 1.5f, ~0, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, 1.5f, ~LayerMask.GetMask("character"), QueryTriggerInteraction.Ignore))
         {
             return hit.collider.GetComponentInParent<Ship>();
         }
