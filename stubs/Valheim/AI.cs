@@ -1,6 +1,7 @@
 // Stand-in for Valheim's creature brains (BaseAI, MonsterAI, Tameable, Procreation): a creature
 // picks the nearest enemy in view, walks to it and attacks with its weapon at the weapon's pace,
-// and calms down once nothing is left to fight; a tame one follows whoever commands it, eats what it is fed, and regenerates over time.
+// and calms down once nothing is left to fight; a tame one follows whoever commands it, eats what
+// it is fed, and regenerates over time.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
