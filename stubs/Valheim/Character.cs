@@ -148,7 +148,10 @@ public class Character : MonoBehaviour
         }
     }
 
-    /// <summary>Status effects see the hit first; what is left comes off the health.</summary>
+    /// <summary>
+    /// A sneak attack (a creature that has not noticed anyone) takes the hit's backstab bonus as
+    /// a damage multiplier; status effects see the hit first; what is left comes off the health.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
@@ -157,6 +160,11 @@ public class Character : MonoBehaviour
             return;
         }
         m_lastHit = hit;
+        BaseAI ai = GetComponent<BaseAI>();
+        if (hit.m_backstabBonus > 1f && ai != null && !ai.IsAlerted())
+        {
+            hit.m_damage.Modify(hit.m_backstabBonus);
+        }
         m_seman.OnDamaged(hit, hit.GetAttacker());
         float damage = hit.GetTotalDamage();
         SetHealth(GetHealth() - damage);
