@@ -123,7 +123,6 @@ namespace Host
         private sealed class Listener : ILogListener
         {
             private readonly Action<string> _output;
-        private Listener _listener;
 
             public Listener(Action<string> output)
             {
