@@ -255,8 +255,9 @@ public class VisEquipment : MonoBehaviour
     }
 
     /// <summary>
-    /// Copies the item's attach model (attach_back when it goes on the back and has one) onto the
-    /// joint. An item without an attach model shows nothing.
+    /// Copies the item's attach model (attach_back when it goes on the back and has one, else the
+    /// skinned attach_skin when it has one) onto the joint. An item without an attach model shows
+    /// nothing.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject AttachItem(int itemHash, int variant, Transform joint, bool enableEquipEffects = true, bool backAttach = false, int quality = 1)
@@ -266,7 +267,7 @@ public class VisEquipment : MonoBehaviour
         {
             return null;
         }
-        Transform model = (backAttach ? prefab.transform.Find("attach_back") : null) ?? prefab.transform.Find("attach");
+        Transform model = (backAttach ? prefab.transform.Find("attach_back") : null) ?? prefab.transform.Find("attach_skin") ?? prefab.transform.Find("attach");
         if (model == null)
         {
             return null;
