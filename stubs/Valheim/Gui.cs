@@ -167,6 +167,7 @@ public class InventoryGui : MonoBehaviour
 
 public class BuildUi : MonoBehaviour
 {
+    [SerializeField]
     private GuiInputField m_searchField;
 
     public bool SearchFieldFocused => m_searchField != null && m_searchField.isFocused;

@@ -159,7 +159,10 @@ public class Inventory
         Changed();
     }
 
-    /// <summary>Moves every item whose name this inventory already holds, skipping equipped items.</summary>
+    /// <summary>
+    /// Moves every item whose name this inventory already holds, skipping equipped items, and
+    /// tells the player how many moved when asked to.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int StackAll(Inventory fromInventory, bool message = false)
     {
@@ -184,6 +187,10 @@ public class Inventory
             }
         }
         fromInventory.Changed();
+        if (message)
+        {
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
+        }
         return moved;
     }
 
@@ -259,8 +266,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
             player.Message(MessageHud.MessageType.Center, "$msg_inuse");
             return;
         }
-        int moved = m_inventory.StackAll(player.GetInventory(), true);
-        player.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
+        m_inventory.StackAll(player.GetInventory(), true);
     }
 
     public string GetHoverText() => m_name + "\n[$KEY_Use] Open";

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's networking (ZDO, ZDOID, ZDOVars, ZNetView, ZNetScene, ZRoutedRpc,
-// ZSyncTransform, ZSyncAnimation): this client is the server and owns every object, each network
-// object keeps its values in a ZDO, and RPCs reach their local handlers at once.
+// ZSyncTransform, ZSyncAnimation): this client is the server and owns every object (until another
+// client is made its owner), each network object keeps its values in a ZDO, and RPCs reach their
+// local handlers at once.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -40,13 +41,18 @@ public class ZDO
 
     public ZDOID m_uid;
     private Vector3 m_position;
+    private long m_owner;
 
     public ZDO(long owner)
     {
         m_uid = new ZDOID(owner, ++s_nextId);
+        m_owner = owner;
     }
 
-    public bool IsOwner() => true;
+    public bool IsOwner() => m_owner == ZNet.GetUID();
+
+    /// <summary>Another client holding the object, such as a player with a chest open.</summary>
+    public void SetOwner(long uid) => m_owner = uid;
 
     public Vector3 GetPosition() => m_position;
 
@@ -114,6 +120,7 @@ public class ZNetView : MonoBehaviour
 
     public void ClaimOwnership()
     {
+        m_zdo?.SetOwner(ZNet.GetUID());
     }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
