@@ -48,6 +48,7 @@ public class Character : MonoBehaviour
     private HitData m_lastHit;
     private float m_maxAirAltitude;
     private float m_staggerTimer;
+    private bool m_dead;
 
     protected virtual void Awake()
     {
@@ -55,7 +56,7 @@ public class Character : MonoBehaviour
         m_seman = new SEMan(this);
         s_characters.Add(this);
         SetupMaxHealth();
-        if (GetHealth() <= 0f && !m_nview.GetZDO().GetBool("dead"))
+        if (GetHealth() <= 0f)
         {
             SetHealth(GetMaxHealth());
         }
@@ -89,7 +90,7 @@ public class Character : MonoBehaviour
 
     public virtual bool IsPlayer() => false;
 
-    public bool IsDead() => m_nview.IsValid() && m_nview.GetZDO().GetBool("dead");
+    public bool IsDead() => m_dead;
 
     public bool IsTamed()
     {
@@ -178,7 +179,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDeath()
     {
-        m_nview.GetZDO().Set("dead", true);
+        m_dead = true;
         LevelEffects levels = GetComponentInChildren<LevelEffects>();
         foreach (GameObject effect in m_deathEffects.Create(transform.position, transform.rotation, transform))
         {
