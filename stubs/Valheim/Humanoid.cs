@@ -1,7 +1,8 @@
 // Stand-in for Valheim's humanoids (Humanoid): an inventory, the equipped items and their looks
-// (through VisEquipment), and attacks with the current weapon that trigger after a moment and end
-// a moment later.
+// (through VisEquipment) and set effects, and attacks with the current weapon that trigger after a
+// moment and end a moment later.
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -43,6 +44,7 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_hiddenLeftItem;
     protected VisEquipment m_visEquipment;
     protected Attack m_currentAttack;
+    private List<StatusEffect> m_equipmentStatusEffects = new List<StatusEffect>();
     private float m_attackTime;
     private bool m_attackTriggered;
 
@@ -171,6 +173,7 @@ public class Humanoid : Character
                 return false;
         }
         UpdateVisuals();
+        UpdateEquipmentStatusEffects();
         return true;
     }
 
@@ -193,6 +196,34 @@ public class Humanoid : Character
         if (m_hiddenRightItem == item) m_hiddenRightItem = null;
         if (m_hiddenLeftItem == item) m_hiddenLeftItem = null;
         UpdateVisuals();
+        UpdateEquipmentStatusEffects();
+    }
+
+    /// <summary>A set's effect runs while at least its set size of pieces with its set name are worn.</summary>
+    private void UpdateEquipmentStatusEffects()
+    {
+        ItemDrop.ItemData[] worn = { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem };
+        var effects = new List<StatusEffect>();
+        foreach (ItemDrop.ItemData item in worn)
+        {
+            StatusEffect set = item?.m_shared.m_setStatusEffect;
+            if (set != null && Array.FindAll(worn, i => i != null && i.m_shared.m_setName == item.m_shared.m_setName).Length >= item.m_shared.m_setSize)
+            {
+                effects.Add(set);
+            }
+        }
+        foreach (StatusEffect effect in m_equipmentStatusEffects)
+        {
+            if (!effects.Contains(effect))
+            {
+                m_seman.RemoveStatusEffect(effect.NameHash());
+            }
+        }
+        foreach (StatusEffect effect in effects)
+        {
+            m_seman.AddStatusEffect(effect);
+        }
+        m_equipmentStatusEffects = effects;
     }
 
     /// <summary>Puts the hand items away, on the back.</summary>

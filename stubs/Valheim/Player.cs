@@ -101,7 +101,13 @@ public class Player : Humanoid
 
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
 
-    public override float GetSkillLevel(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
+    /// <summary>The learned level with what the running status effects add.</summary>
+    public override float GetSkillLevel(Skills.SkillType skill)
+    {
+        float level = m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
+        m_seman.ModifySkillLevel(skill, ref level);
+        return level;
+    }
 
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
     {

@@ -52,6 +52,10 @@ public class StatusEffect : ScriptableObject
     {
     }
 
+    public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    {
+    }
+
     public virtual string GetTooltipString() => m_tooltip;
 }
 
@@ -98,6 +102,14 @@ public class SE_Stats : StatusEffect
     public override void ModifyHealthRegen(ref float regenMultiplier)
     {
         regenMultiplier *= m_healthRegenMultiplier;
+    }
+
+    public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    {
+        if (skill == m_skillLevel)
+        {
+            level += m_skillLevelModifier;
+        }
     }
 
     public override string GetTooltipString() => m_tooltip;
@@ -191,6 +203,14 @@ public class SEMan
         foreach (StatusEffect effect in m_statusEffects)
         {
             effect.ModifyHealthRegen(ref regenMultiplier);
+        }
+    }
+
+    public void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    {
+        foreach (StatusEffect effect in m_statusEffects)
+        {
+            effect.ModifySkillLevel(skill, ref level);
         }
     }
 }
