@@ -1,5 +1,6 @@
 // The host example's entry point: starts the game in the current folder, then reads console
-// commands from standard input until it ends.
+// commands from standard input until it ends, and lets the game run a few seconds more so that
+// what the last command started can finish.
 using System.IO;
 
 namespace Host
@@ -15,6 +16,7 @@ namespace Host
                 System.Console.WriteLine("> " + line);
                 game.Type(line);
             }
+            game.RunFrames(50);
         }
     }
 }

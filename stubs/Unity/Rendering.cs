@@ -93,9 +93,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => _properties[name] = value;
 
-        public Color GetColor(string name) => _properties.TryGetValue(name, out object value) && value is Color c ? c : Color.clear;
-
-        public void SetColor(string name, Color value) => _properties[name] = value;
     }
 
     /// <summary>Values keyed by property id, as Shader.PropertyToID gives them.</summary>
@@ -106,8 +103,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => _values[Shader.PropertyToID(name)] = value;
 
         public float GetFloat(string name) => _values.TryGetValue(Shader.PropertyToID(name), out object value) && value is float f ? f : 0f;
-
-        public Color GetColor(int nameID) => _values.TryGetValue(nameID, out object value) && value is Color c ? c : Color.clear;
 
         public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
 

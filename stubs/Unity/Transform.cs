@@ -22,10 +22,6 @@ namespace UnityEngine
 
         public Transform root => _parent == null ? this : _parent.root;
 
-        public int childCount => Children.Count;
-
-        public Transform GetChild(int index) => Children[index];
-
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
         public Vector3 position

@@ -117,7 +117,6 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public float m_consumeRange = 2f;
     public float m_consumeSearchRange = 5f;
     public Action<ItemDrop> m_onConsumedItem;
 
@@ -130,8 +129,6 @@ public class MonsterAI : BaseAI
     public void SetFollowTarget(GameObject go) => m_follow = go;
 
     public void SetDespawnInDay(bool despawn) => m_despawnInDay = despawn;
-
-    public bool DespawnInDay() => m_despawnInDay;
 
     protected override void UpdateAI(float dt)
     {

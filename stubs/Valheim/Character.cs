@@ -104,12 +104,6 @@ public class Character : MonoBehaviour
 
     public bool IsStaggering() => m_staggerTimer > 0f;
 
-    /// <summary>Knocks the character off balance for a second.</summary>
-    public void Stagger(Vector3 forceDirection)
-    {
-        m_staggerTimer = 1f;
-    }
-
     public int GetLevel() => m_nview.GetZDO().GetInt("level", 1);
 
     public void SetLevel(int level)
@@ -169,6 +163,11 @@ public class Character : MonoBehaviour
         m_seman.OnDamaged(hit, hit.GetAttacker());
         float damage = hit.GetTotalDamage();
         SetHealth(GetHealth() - damage);
+        // A hit of half the maximum health or more knocks the character off balance for a second.
+        if (damage * hit.m_staggerMultiplier >= GetMaxHealth() * 0.5f)
+        {
+            m_staggerTimer = 1f;
+        }
         m_onDamaged?.Invoke(damage, hit.GetAttacker());
         if (GetHealth() <= 0f)
         {

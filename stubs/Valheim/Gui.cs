@@ -347,7 +347,7 @@ public class Terminal : MonoBehaviour
         GameObject prefab = args.Length > 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;
         if (player == null || prefab == null)
         {
-            args.Context.AddString(args.Length > 1 ? "Missing object " + args[1] : "Usage: spawn [name] [amount] [level] [p|e]");
+            args.Context.AddString(args.Length < 2 ? "Usage: spawn [name] [amount] [level] [p|e]" : player == null ? "There is no player to spawn in front of." : "Missing object " + args[1]);
             return;
         }
         int amount = args.Length > 2 ? int.Parse(args[2], CultureInfo.InvariantCulture) : 1;

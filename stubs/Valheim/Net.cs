@@ -54,8 +54,6 @@ public class ZDO
     /// <summary>Another client holding the object, such as a player with a chest open.</summary>
     public void SetOwner(long uid) => m_owner = uid;
 
-    public Vector3 GetPosition() => m_position;
-
     public void SetPosition(Vector3 pos) => m_position = pos;
 
     public void Set(string name, object value) => m_values[name.GetStableHashCode()] = value;
@@ -199,7 +197,6 @@ public class ZNetScene : MonoBehaviour
 public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
-    public const long Everybody = 0L;
 
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
@@ -241,6 +238,4 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetBool(int hash, bool value) => m_values[hash] = value;
 
     public void SetBool(string name, bool value) => SetBool(GetHash(name), value);
-
-    public bool GetBool(int hash) => m_values.TryGetValue(hash, out object value) && value is bool b && b;
 }

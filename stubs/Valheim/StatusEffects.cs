@@ -168,8 +168,6 @@ public class SEMan
 
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(e => e.NameHash() == nameHash);
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-
     public void Update(float dt)
     {
         foreach (StatusEffect effect in m_statusEffects.ToArray())

@@ -6,7 +6,8 @@ using UnityEngine;
 
 /// <summary>
 /// Keys and buttons are pressed for the next frame (PressKey, HoldButton); a button held on
-/// consecutive frames counts its pressed time from the first of them.
+/// consecutive frames counts its pressed time from the first of them. The gamepad is active while
+/// it was the last thing used.
 /// </summary>
 public static class ZInput
 {
@@ -16,7 +17,11 @@ public static class ZInput
     private static readonly Dictionary<string, float> s_buttonSince = new Dictionary<string, float>();
     private static bool s_gamepad;
 
-    public static void PressKey(KeyCode key) => s_keyFrames[key] = Time.frameCount + 1;
+    public static void PressKey(KeyCode key)
+    {
+        s_keyFrames[key] = Time.frameCount + 1;
+        s_gamepad = false;
+    }
 
     public static void HoldButton(string name)
     {
@@ -28,9 +33,8 @@ public static class ZInput
             s_buttonSince[name] = Time.time;
         }
         s_buttonFrames[name] = frame;
+        s_gamepad = name.StartsWith("Joy");
     }
-
-    public static void SetGamepadActive(bool active) => s_gamepad = active;
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => s_keyFrames.TryGetValue(key, out int frame) && frame == Time.frameCount;
 
