@@ -138,6 +138,11 @@ namespace JalveVio.Tests
         public void BondGrowsFromKillsPettingMealsAndFollowing()
         {
             Start();
+            // Both pets must fall on the same day.
+            while (EnvMan.instance.GetDayFraction() > 0.9f)
+            {
+                Frames(50);
+            }
             Character hound = Befriend(new Vector3(0f, 0f, 3f));
             Assert.Equal(15, BondOf(hound));
 
