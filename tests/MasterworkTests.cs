@@ -193,7 +193,10 @@ namespace JalveVio.Tests
             VisEquipment vis = Player.GetComponent<VisEquipment>();
 
             Equip("SwordIron", 4);
-            Assert.Single(vis.m_rightHand.GetComponentsInChildren<ParticleIntensityScaler>(true));
+            ParticleIntensityScaler own = Assert.Single(vis.m_rightHand.GetComponentsInChildren<ParticleIntensityScaler>());
+            Assert.Equal(5, own.GetQuality());
+            Equip("ValneToBlades_IronTwinblades", 4);
+            Assert.Equal(new[] { 5, 5 }, vis.m_rightHand.GetComponentsInChildren<ParticleIntensityScaler>(true).Select(s => s.GetQuality()));
             Equip("ShieldWood", 2);
             Assert.Empty(vis.m_leftHand.GetComponentsInChildren<ParticleSystem>(true));
             Setting<bool>("Masterwork", "Glow").Value = false;
@@ -207,9 +210,11 @@ namespace JalveVio.Tests
             Start();
 
             Equip("AxeBerzerkr", 4);
+            Equip("ShieldWood", 3);
 
-            ParticleIntensityScaler[] scalers = Player.GetComponent<VisEquipment>().m_rightHand.GetComponentsInChildren<ParticleIntensityScaler>(true);
-            Assert.Equal(new[] { 5, 5 }, scalers.Select(s => s.GetQuality()));
+            VisEquipment vis = Player.GetComponent<VisEquipment>();
+            Assert.Equal(new[] { 5, 5 }, vis.m_rightHand.GetComponentsInChildren<ParticleIntensityScaler>(true).Select(s => s.GetQuality()));
+            Assert.Equal(4, Assert.Single(vis.m_leftHand.GetComponentsInChildren<ParticleIntensityScaler>(true)).GetQuality());
         }
 
         /// <summary>Stands in for an effect's art: notes where each copy appears.</summary>

@@ -108,8 +108,6 @@ namespace JalveVio.Tests
             Setting<float>("Rogue - Class", "SneakStaminaReduction").Value = 0.3f;
             Setting<float>("Rogue - Class", "StealthBonus").Value = 0.4f;
             Assert.Equal(1.25f, ((SE_Stats)ObjectDB.instance.GetStatusEffect(effect)).m_damageModifier);
-            Player.GetSEMan().RemoveStatusEffect(effect);
-            Seconds(1.1f);
 
             var rogue = (SE_Stats)Player.GetSEMan().GetStatusEffect(effect);
             Assert.Equal(Skills.SkillType.Knives, rogue.m_modifyAttackSkill);

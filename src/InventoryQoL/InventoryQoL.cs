@@ -19,7 +19,7 @@ namespace JalveVio.InventoryQoL
         /// <summary>
         /// Shared with the feature classes; CraftFromChests logs crafting shortfalls through it.
         /// </summary>
-        internal static readonly ManualLogSource Log = Logger.CreateLogSource("JalveVio.Inventory");
+        internal static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("JalveVio.Inventory");
 
         // Controller buttons offered for the shortcuts. None disables a shortcut.
         private static readonly string[] GamepadButtons = { "None", "JoyBack",

@@ -40,16 +40,16 @@ namespace JalveVio.Masterwork
             // without skinning, get a box over their renderers.
             if (instance.GetComponentInChildren<SkinnedMeshRenderer>(true) != null && !backAttach)
             {
-                AddHandGlow(instance, glow, visuals.m_rightHand, quality);
-                AddHandGlow(instance, glow, visuals.m_leftHand, quality);
+                AddHandGlow(instance, glow, visuals.m_rightHand, quality, item.m_shared.m_maxQuality);
+                AddHandGlow(instance, glow, visuals.m_leftHand, quality, item.m_shared.m_maxQuality);
             }
             else
             {
-                AddBoxGlow(instance, glow, quality);
+                AddBoxGlow(instance, glow, quality, item.m_shared.m_maxQuality);
             }
         }
 
-        private static void AddHandGlow(GameObject instance, GameObject template, Transform hand, int quality)
+        private static void AddHandGlow(GameObject instance, GameObject template, Transform hand, int quality, int maxQuality)
         {
             if (hand == null)
                 return;
@@ -64,12 +64,12 @@ namespace JalveVio.Masterwork
                 shape.shapeType = ParticleSystemShapeType.Sphere;
                 shape.radius = HandGlowRadius;
             }
-            Light(glow, quality);
+            Light(glow, quality, maxQuality);
         }
 
         private const float HandGlowRadius = 0.25f;
 
-        private static void AddBoxGlow(GameObject instance, GameObject template, int quality)
+        private static void AddBoxGlow(GameObject instance, GameObject template, int quality, int maxQuality)
         {
             Bounds? bounds = null;
             foreach (Renderer part in instance.GetComponentsInChildren<Renderer>(true))
@@ -102,7 +102,7 @@ namespace JalveVio.Masterwork
                 // gets 0.96.
                 shape.scale = Vector3.Max(fitted * 0.8f, Vector3.one * 0.05f);
             }
-            Light(glow, quality);
+            Light(glow, quality, maxQuality);
         }
 
         private static GameObject Spawn(Transform parent, GameObject template)
@@ -117,10 +117,17 @@ namespace JalveVio.Masterwork
             return glow;
         }
 
-        private static void Light(GameObject glow, int quality)
+        /// <summary>
+        /// The copy takes the item's own maximum rather than the template's, so the game paints it
+        /// one level above the item's top quality.
+        /// </summary>
+        private static void Light(GameObject glow, int quality, int maxQuality)
         {
             foreach (ParticleIntensityScaler scaler in glow.GetComponentsInChildren<ParticleIntensityScaler>(true))
+            {
+                scaler.maxQuality = maxQuality;
                 scaler.SetQuality(quality);
+            }
         }
 
         private static GameObject Template()

@@ -96,6 +96,13 @@ namespace JalveVio.Rogue
             // rebuilt from the new values and not the previous ones.
             PullSettings();
             RogueItems.ApplySettings();
+            // The player carries its own copy of the class effect, so a Rogue's copy is swapped
+            // for one with the new values.
+            Player player = Player.m_localPlayer;
+            if (player != null && RogueItems.RogueEffect != null && player.GetSEMan().RemoveStatusEffect(RogueItems.RogueEffect.NameHash()))
+            {
+                RogueClass.KeepEffect(player, true);
+            }
         }
 
         public void Update()

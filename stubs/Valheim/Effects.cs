@@ -256,8 +256,8 @@ public class VisEquipment : MonoBehaviour
 
     /// <summary>
     /// Copies the item's attach model (attach_back when it goes on the back and has one, else the
-    /// skinned attach_skin when it has one) onto the joint. An item without an attach model shows
-    /// nothing.
+    /// skinned attach_skin when it has one) onto the joint and paints its quality glow. An item
+    /// without an attach model shows nothing.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject AttachItem(int itemHash, int variant, Transform joint, bool enableEquipEffects = true, bool backAttach = false, int quality = 1)
@@ -276,6 +276,10 @@ public class VisEquipment : MonoBehaviour
         instance.transform.localPosition = Vector3.zero;
         instance.transform.localRotation = Quaternion.identity;
         instance.SetActive(true);
+        foreach (ParticleIntensityScaler scaler in instance.GetComponentsInChildren<ParticleIntensityScaler>(true))
+        {
+            scaler.SetQuality(quality);
+        }
         return instance;
     }
 }
