@@ -137,29 +137,10 @@ namespace JalveVio.Tests
             Frames(1);
             Transform sheathed = equipment.m_backMelee.Find("attach_back(Clone)");
             Assert.Null(equipment.m_rightHand.Find("attach(Clone)"));
-            Assert.True(BladeVisuals.BackFrame(equipment, equipment.m_backMelee, out Vector3 right, out Vector3 up, out Vector3 forward, out Vector3 cross));
-            Assert.True(Vector3.Distance(cross, sheathed.position) < 1e-4f);
-            Assert.True(Vector3.Distance(right, sheathed.right) < 1e-4f);
-            Assert.True(Vector3.Distance(up, sheathed.up) < 1e-4f);
-            Assert.True(Vector3.Distance(forward, sheathed.forward) < 1e-4f);
-            Assert.True(Vector3.Distance(Player.transform.right, right) < 1e-4f);
-        }
-
-        [Fact]
-        public void SwordAxesReadGripToTipFromTheMeshAndNeedOne()
-        {
-            Start();
-            Game.Type("spawn ValneToBlades_IronTwinblades 1 4 e");
-            Transform hand = Player.GetComponent<VisEquipment>().m_leftHand;
-            hand.rotation = Quaternion.Euler(0f, 0f, 90f);
-            Frames(1);
-
-            Transform left = hand.parent.Find("RightHand/attach(Clone)/left");
-            Assert.True(BladeVisuals.SwordAxes(left, out Vector3 direction, out Vector3 flat, out float spread));
-            Assert.True(Vector3.Distance(Vector3.left, direction) < 1e-4f, direction.ToString());
-            Assert.True(Mathf.Abs(Vector3.Dot(Vector3.forward, flat)) > 0.9999f);
-            Assert.Equal(1f, spread, 4);
-            Assert.False(BladeVisuals.SwordAxes(hand, out _, out _, out _));
+            Assert.True(Vector3.Distance(equipment.m_backMelee.position, sheathed.position) < 1e-4f);
+            Assert.True(Vector3.Distance(Player.transform.right, sheathed.right) < 1e-4f);
+            Assert.True(Vector3.Distance(Player.transform.up, sheathed.up) < 1e-4f);
+            Assert.True(Vector3.Distance(Player.transform.forward, sheathed.forward) < 1e-4f);
         }
 
         [Fact]

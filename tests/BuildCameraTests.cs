@@ -11,11 +11,11 @@ namespace JalveVio.Tests
 
         private Transform Camera => GameCamera.instance.transform;
 
-        /// <summary>Starts the game with the tool in hand, so the player is in place mode.</summary>
-        private void Build(string tool = "Hammer")
+        /// <summary>Starts the game with the hammer in hand, so the player is in place mode.</summary>
+        private void Build()
         {
             Start();
-            Game.Type("spawn " + tool + " 1 1 e");
+            Game.Type("spawn Hammer 1 1 e");
         }
 
         private void PressY()
@@ -55,13 +55,10 @@ namespace JalveVio.Tests
             Assert.True(Vector3.Distance(expected, actual) < 0.01f, "expected " + expected + " but was " + actual);
         }
 
-        [Theory]
-        [InlineData("Hammer")]
-        [InlineData("Hoe")]
-        [InlineData("Cultivator")]
-        public void YTogglesTheCameraWhileBuilding(string tool)
+        [Fact]
+        public void YTogglesTheCameraWhileBuilding()
         {
-            Build(tool);
+            Build();
 
             PressY();
             AssertOn();

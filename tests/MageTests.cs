@@ -120,7 +120,9 @@ namespace JalveVio.Tests
             Awaken();
             Assert.Equal(75f, Player.GetMaxEitr());
 
-            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 1000f;
+            Spawn("Eikthyr", 3f).Damage(hit);
             Frames(1);
             Assert.Equal(95f, Player.GetMaxEitr());
         }

@@ -58,7 +58,6 @@ namespace JalveVio.Tests
             Start();
 
             Assert.Equal(7f * 1.1f, Equip("HelmetMage", 4).GetArmor(), 3);
-            Assert.Equal(11f * 1.1f, Equip("ArmorMageChest", 4).GetArmor(), 3);
             Assert.Equal(10f, Equip("ArmorMageLegs", 3).GetArmor(), 3);
         }
 

@@ -198,12 +198,14 @@ namespace JalveVio.Tests
             Player.RaiseSkill(Skills.SkillType.Knives, 100f);
             Game.Type("spawn ValneToRogue_IronFangs 1 1 e");
             Character boar = Boar(new Vector3(0f, 0f, 5f));
+            boar.transform.localScale = Vector3.one * 2f;
             var dealt = new List<float>();
             boar.m_onDamaged += (damage, attacker) => dealt.Add(damage);
 
             Swing(true);
 
-            Assert.True(Vector3.Distance(new Vector3(0f, 0f, 6.4f), Player.transform.position) < 0.01f);
+            // 0.9 m beyond the boar's radius of 0.5, doubled with its size.
+            Assert.True(Vector3.Distance(new Vector3(0f, 0f, 6.9f), Player.transform.position) < 0.01f);
             Assert.True(Vector3.Distance(Vector3.back, Player.transform.forward) < 0.01f);
             Seconds(0.6f);
             // Iron Fangs' 20 pierce, 2.5 times, and the Rogue's knife bonus of 10%.

@@ -152,7 +152,7 @@ namespace BepInEx.Configuration
                     return;
                 }
                 _value = clamped;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
@@ -165,12 +165,6 @@ namespace BepInEx.Configuration
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
     }
 
     /// <summary>
@@ -290,10 +284,10 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
             Save();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
         }
     }
 

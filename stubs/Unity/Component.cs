@@ -1,7 +1,6 @@
 // Stand-in for Unity's components (UnityEngine.Component, Behaviour, MonoBehaviour): parts of a
 // GameObject. The engine calls a MonoBehaviour's Awake, Start, Update, LateUpdate and OnDestroy
 // by name, and runs its coroutines (see Engine).
-using System;
 using System.Collections;
 
 namespace UnityEngine
@@ -31,12 +30,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Owner.GetComponent<T>();
-
-        public Component GetComponent(Type type) => Owner.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => Owner.TryGetComponent(out component);
-
-        public T[] GetComponents<T>() => Owner.GetComponents<T>();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => Owner.GetComponentInChildren<T>(includeInactive);
 

@@ -1,6 +1,6 @@
-// Stand-in for Unity's player loop (no such class in Unity): the host runs frames here. A frame
-// advances Time, calls Start before a behaviour's first Update, then Update, the coroutines and
-// LateUpdate on every active behaviour, and destroys what Destroy queued.
+// Stand-in for Unity's Time and player loop (Engine: no such class in Unity): the host runs frames
+// here. A frame advances Time, calls Start before a behaviour's first Update, then Update, the
+// coroutines and LateUpdate on every active behaviour, and destroys what Destroy queued.
 using System;
 using System.Collections;
 using System.Collections.Generic;

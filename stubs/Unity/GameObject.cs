@@ -11,11 +11,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject()
-            : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -38,8 +33,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
@@ -104,25 +97,6 @@ namespace UnityEngine
                 }
             }
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var found = new List<T>();
-            foreach (Component component in Components)
-            {
-                if (component is T match)
-                {
-                    found.Add(match);
-                }
-            }
-            return found.ToArray();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)

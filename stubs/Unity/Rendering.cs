@@ -102,8 +102,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => _values[Shader.PropertyToID(name)] = value;
 
-        public float GetFloat(string name) => _values.TryGetValue(Shader.PropertyToID(name), out object value) && value is float f ? f : 0f;
-
         public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
 
         internal void SetValue(int nameID, object value) => _values[nameID] = value;
@@ -136,8 +134,6 @@ namespace UnityEngine
         [SerializeField]
         private Material[] m_materials = new Material[0];
         private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
-
-        public bool enabled { get; set; } = true;
 
         public Material[] sharedMaterials
         {
@@ -230,11 +226,6 @@ namespace UnityEngine
         }
 
         public int mipmapCount { get; }
-
-        public Texture2D(int width, int height)
-            : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
 
         public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
 

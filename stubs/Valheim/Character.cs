@@ -1,6 +1,6 @@
-// Stand-in for Valheim's characters (Character, Humanoid, Player): health, levels, eitr, status
-// effects and skills, equipment and attacks, the local player's food, messages, crafting checks,
-// controls and teleporting. Movement is a plain step along the move direction; nothing is
+// Stand-in for Valheim's base character (Character): health, levels, damage, staggering and death,
+// status effects, skill rolls, eitr for those that have it, each character's own radius, the ship
+// it stands on and messages. Movement is a plain step along the move direction; nothing is
 // animated.
 using System;
 using System.Collections.Generic;
@@ -39,6 +39,9 @@ public class Character : MonoBehaviour
     public EffectList m_critHitEffects = new EffectList();
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
+    // The width of the character's collider, at scale 1.
+    [SerializeField]
+    private float m_radius = 0.5f;
 
     protected ZNetView m_nview;
     protected SEMan m_seman;
@@ -190,6 +193,10 @@ public class Character : MonoBehaviour
             }
         }
         m_onDeath?.Invoke();
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey))
+        {
+            ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
+        }
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null)
         {
@@ -211,7 +218,7 @@ public class Character : MonoBehaviour
 
     public Vector3 GetCenterPoint() => transform.position + transform.up * 1f;
 
-    public float GetRadius() => 0.5f;
+    public float GetRadius() => m_radius * Mathf.Max(transform.lossyScale.x, transform.lossyScale.z);
 
     public SEMan GetSEMan() => m_seman;
 

@@ -53,7 +53,6 @@ public class LevelEffects : MonoBehaviour
     [Serializable]
     public class LevelSetup
     {
-        public float m_scale = 1f;
         public float m_hue;
         public float m_saturation;
         public float m_value;

@@ -25,7 +25,6 @@ namespace GUIFramework
 /// <summary>One slot of an inventory grid.</summary>
 public class InventoryElement
 {
-    public GameObject m_go;
     public Image m_icon;
     public Vector2i m_pos;
 }
@@ -51,7 +50,7 @@ public class InventoryGrid : MonoBehaviour
         {
             var go = new GameObject("element", typeof(RectTransform));
             go.transform.SetParent(transform, false);
-            var element = new InventoryElement { m_go = go, m_icon = go.AddComponent<Image>() };
+            var element = new InventoryElement { m_icon = go.AddComponent<Image>() };
             element.m_pos = new Vector2i(m_elements.Count % width, m_elements.Count / width);
             m_elements.Add(element);
         }
@@ -186,8 +185,6 @@ public class Hud : MonoBehaviour
     }
 
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionVisible;
-
-    public void TogglePieceSelection() => m_pieceSelectionVisible = !m_pieceSelectionVisible;
 }
 
 public class MessageHud : MonoBehaviour
@@ -255,12 +252,10 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }
@@ -274,14 +269,12 @@ public class Terminal : MonoBehaviour
     {
         public readonly string Command;
         public readonly string Description;
-        public readonly bool IsCheat;
         private readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
             Command = command.ToLower();
             Description = description;
-            IsCheat = isCheat;
             m_action = action;
             commands[Command] = this;
         }

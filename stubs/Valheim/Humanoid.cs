@@ -19,7 +19,6 @@ public class Humanoid : Character
     public class RandomItem
     {
         public GameObject m_prefab;
-        public float m_chance = 0.5f;
     }
 
     private const float AttackTriggerSeconds = 0.3f;

@@ -1,5 +1,6 @@
-// Stand-in for Valheim's inventories and chests (Inventory, Container, TombStone, PrivateArea): a
-// grid of item stacks, and chests whose stacking goes through the owner's reply as in the game.
+// Stand-in for Valheim's inventories and chests (Inventory, Container, Vagon, TombStone,
+// PrivateArea): a grid of item stacks, chests whose stacking goes through the owner's reply as in
+// the game, and carts that are in use while pulled.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -7,13 +8,11 @@ using UnityEngine;
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width;
     private readonly int m_height;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }

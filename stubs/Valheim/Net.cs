@@ -1,4 +1,4 @@
-// Stand-in for Valheim's networking (ZDO, ZDOID, ZDOVars, ZNetView, ZNetScene, ZRoutedRpc,
+// Stand-in for Valheim's networking (ZDO, ZDOID, ZDOVars, ZNetView, ZNet, ZNetScene, ZRoutedRpc,
 // ZSyncTransform, ZSyncAnimation): this client is the server and owns every object (until another
 // client is made its owner), each network object keeps its values in a ZDO, and RPCs reach their
 // local handlers at once.
@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public struct ZDOID : IEquatable<ZDOID>, IComparable<ZDOID>
+public struct ZDOID : IComparable<ZDOID>
 {
     public static ZDOID None => default;
 
@@ -27,7 +27,6 @@ public struct ZDOID : IEquatable<ZDOID>, IComparable<ZDOID>
 
     public int CompareTo(ZDOID other) => UserID != other.UserID ? UserID.CompareTo(other.UserID) : ID.CompareTo(other.ID);
 
-    public bool Equals(ZDOID other) => this == other;
     public override bool Equals(object other) => other is ZDOID id && id == this;
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
     public override string ToString() => UserID + ":" + ID;
@@ -120,8 +119,6 @@ public class ZNetView : MonoBehaviour
     {
         m_zdo?.SetOwner(ZNet.GetUID());
     }
-
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
 

@@ -1,5 +1,6 @@
-// Stand-in for Valheim's buildings and ships (WearNTear, Ship, ShipControlls, Chair): pieces that
-// take damage until they break, ships with a mast and a helm, and seats to sit on.
+// Stand-in for Valheim's buildings and ships (WearNTear, Ship, ShipControlls, Chair, Interactable,
+// Hoverable): pieces that take damage until they break, ships with a mast and a helm, seats to sit
+// on, and what the player can use and hover.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

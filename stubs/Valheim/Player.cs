@@ -42,7 +42,6 @@ public class Player : Humanoid
     private float m_lookYaw;
     private float m_lookPitch;
     private bool m_crouchToggled;
-    private bool m_autoRun;
     private Transform m_attachPoint;
     private bool m_teleporting;
     private float m_teleportTimer;
@@ -305,7 +304,6 @@ public class Player : Humanoid
         }
         SetMoveDir(transform.rotation * movedir);
         m_run = run;
-        m_autoRun = autoRun;
         m_crouchToggled = crouch;
         if (attack)
         {

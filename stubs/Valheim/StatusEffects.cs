@@ -111,8 +111,6 @@ public class SE_Stats : StatusEffect
             level += m_skillLevelModifier;
         }
     }
-
-    public override string GetTooltipString() => m_tooltip;
 }
 
 public class SE_Shield : StatusEffect

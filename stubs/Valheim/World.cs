@@ -1,7 +1,7 @@
-// Stand-in for Valheim's world (ObjectDB, ZoneSystem, EnvMan, Game, PlayerProfile, SpawnSystem,
-// SpawnSystemList, Heightmap): the item database, flat ground at the height of the terrain
-// colliders, days that pass with time, the player's profile and stats, and the spawn lists. The
-// game's spawner itself is not rebuilt.
+// Stand-in for Valheim's world (ObjectDB, ZoneSystem, EnvMan, Game, PlayerProfile, PlayerStatType,
+// SpawnSystem, SpawnSystemList, Heightmap): the item database, flat ground at the height of the
+// terrain colliders, days that pass with time, the player's profile and stats, and the spawn lists.
+// The game's spawner itself is not rebuilt.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
