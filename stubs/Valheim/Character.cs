@@ -39,7 +39,7 @@ public class Character : MonoBehaviour
     public EffectList m_critHitEffects = new EffectList();
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
-    // The width of the character's collider, at scale 1.
+    // The radius of the character's collider, at scale 1.
     [SerializeField]
     private float m_radius = 0.5f;
 

@@ -1,6 +1,6 @@
 // Stand-in for Valheim's items and recipes (ItemDrop, ItemDrop.ItemData, its SharedData, Attack,
-// Recipe, Piece, PieceTable, CraftingStation, Vector2i): item data with the game's damage, armour, block
-// and tooltip rules, and attacks that hit what stands in front of the attacker.
+// Recipe, Piece, PieceTable, CraftingStation, Vector2i): item data with the game's damage, armour,
+// block and tooltip rules, and attacks that hit what stands in front of the attacker.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
