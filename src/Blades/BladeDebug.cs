@@ -27,6 +27,10 @@ namespace JalveVio.Blades
 
         private static bool s_running;
 
+        // The capture runs on this player and stops with it (death, logout, a world change),
+        // leaving s_running set.
+        private static Player s_capturer;
+
         internal static void Register()
         {
             new Terminal.ConsoleCommand(Command,
@@ -42,8 +46,9 @@ namespace JalveVio.Blades
                 terminal?.AddString("Load into a world first.");
                 return;
             }
-            // Only one capture may run at a time. Every exit path of Capture clears this flag.
-            if (s_running)
+            // Only one capture may run at a time. Every exit path of Capture clears this flag, and
+            // a capture whose player is gone runs no more.
+            if (s_running && s_capturer != null)
             {
                 terminal?.AddString("Already capturing, please wait.");
                 return;
@@ -61,6 +66,7 @@ namespace JalveVio.Blades
             }
             string folder = Path.Combine(Paths.BepInExRootPath, "ValneToDebug");
             terminal?.AddString("Capturing twinblades. Stand still for about 5 seconds. Output: " + folder);
+            s_capturer = player;
             player.StartCoroutine(Capture(player, twin == rightItem, folder, terminal));
         }
 

@@ -59,9 +59,10 @@ namespace JalveVio.Creatures
         internal static bool Has(Player player, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<ItemDrop, int>> costs)
         {
             Inventory inventory = player.GetInventory();
-            // Items are matched by their shared name. All is true on an empty list, so an empty
-            // cost always passes.
-            return costs.All(c => inventory.CountItems(c.Key.m_itemData.m_shared.m_name, -1, true) >= c.Value);
+            // Items are matched by their shared name, and an item listed twice must be carried for
+            // both entries. All is true on an empty list, so an empty cost always passes.
+            return costs.GroupBy(c => c.Key.m_itemData.m_shared.m_name)
+                .All(g => inventory.CountItems(g.Key, -1, true) >= g.Sum(c => c.Value));
         }
 
         /// <summary>Takes the cost, matching the very same items the check counted.</summary>

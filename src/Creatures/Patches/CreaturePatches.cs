@@ -142,6 +142,7 @@ namespace JalveVio.Creatures.Patches
                 string freed = CompanionLimit.MakeRoom(player);
                 brain.Bind(player);
                 player.Message(MessageHud.MessageType.Center, label + " joins you!" + freed, 0, null);
+                // Vanilla Interact then runs on the tame companion: it is petted and follows its friend.
                 return true;
             }
             catch (Exception e)
