@@ -85,10 +85,9 @@ namespace JalveVio.Masterwork
                 return;
 
             GameObject glow = Spawn(instance.transform, template);
-            Transform holder = instance.transform;
             glow.transform.position = bounds.Value.center;
             // Bounds are in world space: the carrier's scale is divided back out.
-            Vector3 carrier = holder.lossyScale;
+            Vector3 carrier = instance.transform.lossyScale;
             Vector3 size = bounds.Value.size;
             // Each axis's scale is floored at 0.01 so a zero scale cannot divide by zero.
             Vector3 fitted = new Vector3(size.x / Mathf.Max(0.01f, carrier.x), size.y / Mathf.Max(0.01f, carrier.y), size.z / Mathf.Max(0.01f, carrier.z));
