@@ -58,20 +58,20 @@ namespace JalveVio.InventoryQoL
         {
             for (int i = 0; i < items.Count; i++)
             {
-                ItemDrop.ItemData a = items[i];
-                int max = a.m_shared.m_maxStackSize;
-                if (max <= 1 || a.m_stack <= 0 || player.IsItemEquiped(a)) continue;
+                ItemDrop.ItemData target = items[i];
+                int max = target.m_shared.m_maxStackSize;
+                if (max <= 1 || target.m_stack <= 0 || player.IsItemEquiped(target)) continue;
 
-                for (int j = i + 1; j < items.Count && a.m_stack < max; j++)
+                for (int j = i + 1; j < items.Count && target.m_stack < max; j++)
                 {
-                    ItemDrop.ItemData b = items[j];
-                    if (b.m_stack <= 0 || b.m_shared.m_name != a.m_shared.m_name
-                        || b.m_quality != a.m_quality || b.m_worldLevel != a.m_worldLevel
-                        || player.IsItemEquiped(b)) continue;
+                    ItemDrop.ItemData source = items[j];
+                    if (source.m_stack <= 0 || source.m_shared.m_name != target.m_shared.m_name
+                        || source.m_quality != target.m_quality || source.m_worldLevel != target.m_worldLevel
+                        || player.IsItemEquiped(source)) continue;
 
-                    int move = System.Math.Min(b.m_stack, max - a.m_stack);
-                    a.m_stack += move;
-                    b.m_stack -= move;
+                    int move = System.Math.Min(source.m_stack, max - target.m_stack);
+                    target.m_stack += move;
+                    source.m_stack -= move;
                 }
             }
         }
