@@ -274,11 +274,11 @@ namespace JalveVio.InventoryQoL
             }
 
             // A copy of the build menu's search field, parented to the inventory's player panel.
-            GameObject obj = Object.Instantiate(template.gameObject, gui.m_player, worldPositionStays: false);
-            obj.name = "ValneTo_ItemSearch";
-            obj.SetActive(true);
+            GameObject boxObj = Object.Instantiate(template.gameObject, gui.m_player, worldPositionStays: false);
+            boxObj.name = "ValneTo_ItemSearch";
+            boxObj.SetActive(true);
 
-            RectTransform boxRt = (RectTransform)obj.transform;
+            RectTransform boxRt = (RectTransform)boxObj.transform;
             // Anchored to the panel's top-right corner with a top-left pivot, so the box sits 12
             // px outside the panel's right edge.
             boxRt.anchorMin = boxRt.anchorMax = Vector2.one;
@@ -287,7 +287,7 @@ namespace JalveVio.InventoryQoL
             // At least 32 px high, whatever the template's height is.
             boxRt.sizeDelta = new Vector2(260f, Mathf.Max(32f, boxRt.sizeDelta.y));
 
-            s_field = obj.GetComponent<GuiInputField>();
+            s_field = boxObj.GetComponent<GuiInputField>();
             // No UI navigation, so arrow keys or a gamepad don't move focus away while typing.
             s_field.navigation = new Navigation { mode = Navigation.Mode.None };
             s_field.VirtualKeyboardOnActivate = true;
