@@ -36,6 +36,6 @@ namespace JalveVio.Mage
         /// Id must start with "FrostMage_", or Substring cannot be relied on. "FrostMage_Staff"
         /// gives "Staff". An Id shorter than the prefix throws.
         /// </summary>
-        internal string ConfigKey => Id.Substring("FrostMage_".Length);
+        internal string ConfigKey => Id.Substring(MageContent.IdPrefix.Length);
     }
 }
