@@ -473,19 +473,19 @@ internal static class MageItems
         return converted;
     }
 
-    private static string Describe(HitData.DamageTypes d)
+    private static string Describe(HitData.DamageTypes damage)
     {
         var parts = new List<string>();
         // Values at or below 0.05 are skipped; with the "0.#" format, values just under that
         // threshold would print as "0".
-        void F(float value, string label) { if (value > 0.05f) { parts.Add(string.Format("{0:0.#} {1}", value, label)); } }
-        F(d.m_frost, "frost");
-        F(d.m_fire, "fire");
-        F(d.m_lightning, "lightning");
-        F(d.m_spirit, "spirit");
-        F(d.m_blunt, "blunt");
-        F(d.m_pierce, "pierce");
-        F(d.m_poison, "poison");
+        void AddPart(float value, string label) { if (value > 0.05f) { parts.Add(string.Format("{0:0.#} {1}", value, label)); } }
+        AddPart(damage.m_frost, "frost");
+        AddPart(damage.m_fire, "fire");
+        AddPart(damage.m_lightning, "lightning");
+        AddPart(damage.m_spirit, "spirit");
+        AddPart(damage.m_blunt, "blunt");
+        AddPart(damage.m_pierce, "pierce");
+        AddPart(damage.m_poison, "poison");
         return parts.Count > 0 ? string.Join(" + ", parts.ToArray()) : "no damage";
     }
 
