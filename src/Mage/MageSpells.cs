@@ -461,9 +461,9 @@ namespace JalveVio.Mage
             // For example, with 20 mana at 2 per mana the shield can take 40 damage. A 30-damage
             // hit costs 15 mana and is cancelled. A 60-damage hit uses all 20 mana and is scaled
             // by 1 − 40/60, so 20 damage gets through and the shield breaks.
-            float managed = mana * DamagePerMana;
+            float absorbable = mana * DamagePerMana;
 
-            if (managed >= total)
+            if (absorbable >= total)
             {
                 player.UseEitr(total / DamagePerMana);
                 hit.ApplyModifier(0f);
@@ -476,7 +476,7 @@ namespace JalveVio.Mage
             else
             {
                 player.UseEitr(mana);
-                hit.ApplyModifier(1f - managed / total);
+                hit.ApplyModifier(1f - absorbable / total);
 
                 m_broken = true;
                 m_breakEffects.Create(m_character.GetCenterPoint(), m_character.transform.rotation,
