@@ -257,13 +257,13 @@ namespace JalveVio.Rogue
             }
             ItemDrop.ItemData.SharedData shared = item.m_itemData.m_shared;
             // Scale the dagger's damage and what a swing costs.
-            float power = def.Damage / 45f;
+            float power = def.Damage / RogueContent.SourceDamage;
             shared.m_damages.Modify(power);
             shared.m_damages.m_spirit += def.Spirit;
             shared.m_damagesPerLevel.Modify(power);
             // Example: Stamina 63 gives cost 1.5, so a primary swing costs 1.5 times the source's
             // stamina.
-            float cost = def.Stamina / 42f;
+            float cost = def.Stamina / RogueContent.SourceStamina;
             if (shared.m_attack != null)
             {
                 shared.m_attack.m_attackStamina *= cost;
