@@ -50,7 +50,7 @@ namespace JalveVio.Rogue
         // ---- identity --------------------------------------------------------
 
         internal static bool IsTome(ItemDrop.ItemData item) =>
-            Is(item, "ValneToRogue_Shadowstone");
+            Is(item, RogueContent.TomeId);
 
         /// <summary>The definition behind a dagger instance, or null.</summary>
         internal static DaggerDef DaggerDef(ItemDrop.ItemData item)
@@ -177,12 +177,12 @@ namespace JalveVio.Rogue
             }
             // A failed build is not stored, so every later call tries again. Warn still logs each
             // failure only once.
-            if (!s_items.ContainsKey("ValneToRogue_Shadowstone"))
+            if (!s_items.ContainsKey(RogueContent.TomeId))
             {
                 ItemDrop tome = BuildTome(find);
                 if (tome != null)
                 {
-                    s_items["ValneToRogue_Shadowstone"] = tome;
+                    s_items[RogueContent.TomeId] = tome;
                 }
             }
             foreach (DaggerDef def in RogueContent.Daggers)
@@ -217,8 +217,8 @@ namespace JalveVio.Rogue
         /// </summary>
         private static ItemDrop BuildTome(Func<string, GameObject> find)
         {
-            ItemDrop tome = CloneItem(find, RogueContent.TomeSources, "ValneToRogue_Shadowstone",
-                "Rogue's Shadowstone", "A stone that swallows the light around it. Hold it close to learn the ways of shadow and become a Rogue: you move quieter and harder to spot, sneaking tires you less, your daggers strike harder, and you can craft and wield dual daggers.");
+            ItemDrop tome = CloneItem(find, RogueContent.TomeSources, RogueContent.TomeId,
+                RogueContent.TomeName, RogueContent.TomeDescription);
             if (tome == null)
             {
                 return null;
@@ -249,7 +249,7 @@ namespace JalveVio.Rogue
         /// </summary>
         private static ItemDrop BuildDagger(DaggerDef def, Func<string, GameObject> find)
         {
-            ItemDrop item = CloneItem(find, new[] { "KnifeSkollAndHati" }, def.Id,
+            ItemDrop item = CloneItem(find, new[] { RogueContent.DaggerSource }, def.Id,
                 def.Name, def.Description);
             if (item == null)
             {
@@ -478,11 +478,11 @@ namespace JalveVio.Rogue
                 }
             }
 
-            if (s_items.TryGetValue("ValneToRogue_Shadowstone", out ItemDrop tome) && tome != null)
+            if (s_items.TryGetValue(RogueContent.TomeId, out ItemDrop tome) && tome != null)
             {
                 // Upgrade tier -1 means the tome needs no weapon upgrader.
-                AddRecipe(db, knownStations, tome, "Rogue's Shadowstone", "$piece_workbench",
-                    1, RecipeSpec("Shadowstone", "LeatherScraps:4,Flint:6,Mushroom:3"), -1);
+                AddRecipe(db, knownStations, tome, RogueContent.TomeName, "$piece_workbench",
+                    1, RecipeSpec("Shadowstone", RogueContent.TomeRecipe), -1);
             }
             foreach (DaggerDef def in RogueContent.Daggers)
             {

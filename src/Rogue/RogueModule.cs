@@ -76,7 +76,7 @@ namespace JalveVio.Rogue
             _stepDamage = config.Bind(ShadowstepSection, "DamageMultiplier", 2.5f,
                 Ranged(0.5f, 10f, "Shadowstep's strike deals this many times the daggers' normal damage."));
 
-            _recipes["Shadowstone"] = config.Bind(RecipesSection, "Shadowstone", "LeatherScraps:4,Flint:6,Mushroom:3",
+            _recipes["Shadowstone"] = config.Bind(RecipesSection, "Shadowstone", RogueContent.TomeRecipe,
                 "Rogue's Shadowstone. Ingredients as ItemName:Amount pairs. Applies on the next world load.");
             // One recipe entry per dagger, with its biome taken from RogueContent.Biomes by the
             // dagger's tier.
