@@ -365,10 +365,10 @@ namespace JalveVio.Rogue
             {
                 return shared;
             }
-            Rect border;
+            Rect region;
             try
             {
-                border = source.textureRect;
+                region = source.textureRect;
             }
             catch (Exception)
             {
@@ -377,7 +377,7 @@ namespace JalveVio.Rogue
             }
             // Only the sprite's own rect is recoloured. The new sprite spans the whole result with
             // a centred pivot.
-            Texture2D texture = TextureTools.Recolor(source.texture, border, def.Palette.Apply, false);
+            Texture2D texture = TextureTools.Recolor(source.texture, region, def.Palette.Apply, false);
             texture.name = source.name + "_" + def.ConfigKey;
             var copy = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height),
                 new Vector2(0.5f, 0.5f), source.pixelsPerUnit);
@@ -444,10 +444,10 @@ namespace JalveVio.Rogue
                 {
                     continue;
                 }
-                HitData.DamageTypes d = item.m_itemData.m_shared.m_damages;
+                HitData.DamageTypes damages = item.m_itemData.m_shared.m_damages;
                 RogueModule.Log.LogInfo(string.Format("{0} ({1}): {2:0.#} slash + {3:0.#} pierce",
-                        def.Name, RogueContent.Biomes[def.Tier], d.m_slash, d.m_pierce) +
-                    (d.m_spirit > 0f ? string.Format(" + {0:0.#} spirit", d.m_spirit) : "") +
+                        def.Name, RogueContent.Biomes[def.Tier], damages.m_slash, damages.m_pierce) +
+                    (damages.m_spirit > 0f ? string.Format(" + {0:0.#} spirit", damages.m_spirit) : "") +
                     string.Format(". Shadowstep: {0:0.#}x damage, {1:0} stamina, ",
                         Settings.ShadowstepDamage, Shadowstep.StaminaOf(item.m_itemData)) +
                     string.Format("{0:0} m.", Settings.ShadowstepRange));
