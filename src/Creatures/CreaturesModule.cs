@@ -71,7 +71,7 @@ namespace JalveVio.Creatures
                 "A companion following you climbs aboard when you board a ship, rides on deck, and jumps off beside you when you step off.");
             // The 30 m is fixed text in the description. It is not a bound setting.
             _travelPortals = config.Bind("Companions - Travel", "Portals", true,
-                $"Companions following you within {30f:0} m go through portals with you.");
+                $"Companions following you within {CompanionTravel.PortalRange:0} m go through portals with you.");
             _healDelay = config.Bind("Companions - Healing", "SecondsOutOfCombat", 10f,
                 new ConfigDescription("Companions heal on their own at the game's creature rate, but only once they have taken no damage for this long and have nothing to fight.", new AcceptableValueRange<float>(0f, 120f)));
             _foodHeal = config.Bind("Companions - Healing", "FoodHealMultiplier", 3f,

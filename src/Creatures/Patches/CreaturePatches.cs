@@ -201,7 +201,7 @@ namespace JalveVio.Creatures.Patches
                 if (!__result || hold || alt || !(user is Player player) || player != Player.m_localPlayer) return;
                 CreatureBrain brain = __instance.GetComponent<CreatureBrain>();
                 if (brain == null || !brain.IsCompanion || brain.FriendId != player.GetPlayerID()) return;
-                CompanionBond.Give(__instance.GetComponent<Character>(), 15, "pet");
+                CompanionBond.Give(__instance.GetComponent<Character>(), CompanionBond.PetBond, "pet");
             }
             catch (Exception e) { CreatureFactory.Warn("bond pet", "Petting a companion did not count toward its bond: " + e.Message); }
         }
@@ -274,7 +274,7 @@ namespace JalveVio.Creatures.Patches
             if (!__state) return;
             try
             {
-                CompanionBond.Give(__instance.GetComponent<Character>(), 10, "feed");
+                CompanionBond.Give(__instance.GetComponent<Character>(), CompanionBond.FeedBond, "feed");
             }
             catch (Exception e) { CreatureFactory.Warn("bond feed", "Feeding a companion did not count toward its bond: " + e.Message); }
         }
