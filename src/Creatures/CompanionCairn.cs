@@ -147,7 +147,7 @@ internal sealed class CompanionCairn : MonoBehaviour, Hoverable, Interactable
         companion.GetComponent<CreatureBrain>()?.Bind(friend);
         companion.GetComponent<Tameable>()?.Command(friend, false);
 
-        var fx = ZNetScene.instance.GetPrefab("fx_summon_skeleton_spawn");
+        var fx = ZNetScene.instance.GetPrefab(CompanionContent.RiseEffect);
         if (fx != null)
         {
             UnityEngine.Object.Instantiate<GameObject>(fx, at, Quaternion.identity);

@@ -130,6 +130,6 @@ namespace JalveVio.Creatures
     /// <summary>
     /// Id is also the prefix stripped from weapon prefab names to get an attack Source.
     /// </summary>
-    public string Id => "ValneToCreatures_" + Key;
+    public string Id => CreatureContent.IdPrefix + Key;
   }
 }

@@ -53,7 +53,7 @@ namespace JalveVio.Creatures
             _chance = config.Bind("Creatures - Spawns", "SpawnChanceMultiplier", 1f,
                 new ConfigDescription("Multiplies how likely the new enemies, mini-bosses and companions are to spawn (0 stops natural spawns). In multiplayer the host's setting counts.",
                     new AcceptableValueRange<float>(0f, 10f)));
-            _cairnRecipe = config.Bind("Companions - Offerings", "CairnRecipe", "Stone:20,Wood:5,Resin:5",
+            _cairnRecipe = config.Bind("Companions - Offerings", "CairnRecipe", CompanionContent.CairnDefaultRecipe,
                 "Ingredients of the Companion Cairn (hammer, Misc tab, needs a workbench), as ItemName:Amount pairs. Applies on the next world load.");
             _bondEnabled = config.Bind("Companions - Bond", "Enabled", true,
                 "Companions gain bond from kills, time spent following you, petting (once a day) and feeding, and rank up from Companion to Legendary, growing tougher, stronger and bigger. Off: no bond is gained and ranks have no effect.");
@@ -150,7 +150,7 @@ namespace JalveVio.Creatures
         internal static readonly Dictionary<string, string> Offerings = new Dictionary<string, string>();
         internal static readonly Dictionary<string, string> RaiseCosts = new Dictionary<string, string>();
         internal static float SpawnChanceMultiplier = 1f;
-        internal static string CairnRecipe = "Stone:20,Wood:5,Resin:5";
+        internal static string CairnRecipe = CompanionContent.CairnDefaultRecipe;
         internal static bool BondEnabled = true, BondGlow = true, TravelBoats = true, TravelPortals = true;
         internal static float BondGainMultiplier = 1f, BondHealthPerRank = 0.15f, BondDamagePerRank = 0.1f, BondGrowthPerRank = 0.05f;
         internal static float HealDelaySeconds = 10f, FoodHealMultiplier = 3f;
