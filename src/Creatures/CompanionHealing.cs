@@ -61,17 +61,17 @@ namespace JalveVio.Creatures
             if (regenTimer <= Tick) return true;
             regenTimer = 0f;
 
-            float hour = s_worldTimeDelta(ai);
+            float worldTimeDelta = s_worldTimeDelta(ai);
             Character character = s_character(ai);
             if (character == null || character.IsDead()) return true;
 
             // Food keeps healing during combat. Only the regeneration below waits for OutOfCombat.
             HealFromFood(s_nview(ai), character);
 
-            if (hour > 0f && OutOfCombat(ai))
+            if (worldTimeDelta > 0f && OutOfCombat(ai))
             {
                 // For example, 400 max health, an m_regenAllHPTime of 100 and a delta of 2 heal 8.
-                character.Heal(character.GetMaxHealth() / character.m_regenAllHPTime * hour, false);
+                character.Heal(character.GetMaxHealth() / character.m_regenAllHPTime * worldTimeDelta, false);
             }
             return true;
         }
@@ -135,16 +135,16 @@ namespace JalveVio.Creatures
         internal static bool Feed(Tameable tameable, Humanoid user, ItemDrop.ItemData item)
         {
             var brain = tameable.GetComponent<CreatureBrain>();
-            var post = tameable.GetComponent<Character>();
+            var character = tameable.GetComponent<Character>();
             if (brain == null || !brain.IsCompanion || brain.FriendId == 0L
-                || post == null || post.IsDead()
+                || character == null || character.IsDead()
                 || Settings.FoodHealMultiplier <= 0f
                 || !IsFood(item) || user == null) return false;
 
             string name = brain.Describe(tameable);
             // Food still waiting to heal counts as health, with half a point of slack. This
             // returns true even though nothing is eaten.
-            if (post.GetHealth() + FoodLeft(tameable) >= post.GetMaxHealth() - 0.5f)
+            if (character.GetHealth() + FoodLeft(tameable) >= character.GetMaxHealth() - 0.5f)
             {
                 user.Message(MessageHud.MessageType.Center,
                     name + " isn't hungry: it isn't hurt, or has eaten enough to heal.");
@@ -158,7 +158,7 @@ namespace JalveVio.Creatures
             // The soothe effect is used when it has any effects. Otherwise the pet effect is used.
             EffectList effects = tameable.m_sootheEffect != null && tameable.m_sootheEffect.HasEffects()
                 ? tameable.m_sootheEffect : tameable.m_petEffect;
-            effects?.Create(post.GetCenterPoint(), Quaternion.identity);
+            effects?.Create(character.GetCenterPoint(), Quaternion.identity);
             user.Message(MessageHud.MessageType.Center, name + " eats the " + food + ".");
             return true;
         }

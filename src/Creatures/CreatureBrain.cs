@@ -319,14 +319,14 @@ namespace JalveVio.Creatures
 
     private void OnCompanionDeath()
     {
-      long active = FriendId;
+      long friendId = FriendId;
       // Only the owner records the death, so it is remembered once, under the friend's id.
-      if (!IsOwner() || active == 0L)
+      if (!IsOwner() || friendId == 0L)
       {
         return;
       }
 
-      CompanionRecords.Remember(active, Snapshot(Token));
+      CompanionRecords.Remember(friendId, Snapshot(Token));
     }
 
     private void OnDestroy()

@@ -286,27 +286,27 @@ namespace JalveVio.Creatures
             // The item refers to its own copy, not to the vanilla weapon.
             drop.m_itemData.m_dropPrefab = clone;
 
-            var melee = shared.m_attack;
+            var itemAttack = shared.m_attack;
             // The def's damage replaces the vanilla damage entirely; it is not scaled.
             shared.m_damages = attack.Damage;
             if (!string.IsNullOrEmpty(attack.Animation))
             {
                 // A fixed animation: no random variants and no chain.
-                melee.m_attackAnimation = attack.Animation;
-                melee.m_attackRandomAnimations = 0;
-                melee.m_attackChainLevels = 0;
+                itemAttack.m_attackAnimation = attack.Animation;
+                itemAttack.m_attackRandomAnimations = 0;
+                itemAttack.m_attackChainLevels = 0;
             }
             // An Interval of zero or less keeps the vanilla interval.
             if (attack.Interval > 0f) shared.m_aiAttackInterval = attack.Interval;
 
-            bool projectile = melee.m_attackType == Attack.AttackType.Projectile;
+            bool projectile = itemAttack.m_attackType == Attack.AttackType.Projectile;
             // Height scales for projectiles too: 1.2 at a Scale of 0.5 becomes 0.6.
-            melee.m_attackHeight *= def.Scale;
+            itemAttack.m_attackHeight *= def.Scale;
             if (!projectile)
             {
                 // These shrink with the creature, or its swing would be bigger than it at the smaller sizes.
-                melee.m_attackRange *= def.Scale;
-                melee.m_attackRayWidth *= def.Scale;
+                itemAttack.m_attackRange *= def.Scale;
+                itemAttack.m_attackRayWidth *= def.Scale;
             }
             // A set AI range wins; otherwise a melee one scales with the creature.
             if (attack.AiRange > 0f) shared.m_aiAttackRange = attack.AiRange;

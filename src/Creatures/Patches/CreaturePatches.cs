@@ -175,9 +175,9 @@ namespace JalveVio.Creatures.Patches
                     return;
                 }
                 string bond = "";
-                CompanionBond quality = __instance.GetComponent<CompanionBond>();
+                CompanionBond companionBond = __instance.GetComponent<CompanionBond>();
                 // The bond line only shows while bond is enabled.
-                if (quality != null && Settings.BondEnabled) bond = "\nBond: " + BondRanks.Describe(quality.Bond);
+                if (companionBond != null && Settings.BondEnabled) bond = "\nBond: " + BondRanks.Describe(companionBond.Bond);
                 string healing = CompanionHealing.HoverNote(__instance.GetComponent<Character>());
                 // A befriended companion's lines go in front of the vanilla hover text.
                 __result = name + ", companion of " + brain.FriendName + bond + healing + "\n" + __result;
@@ -312,12 +312,12 @@ namespace JalveVio.Creatures.Patches
         {
             try
             {
-                CompanionBond quality = __instance.GetComponent<CompanionBond>();
-                ZNetView view = quality != null ? __instance.GetComponent<ZNetView>() : null;
+                CompanionBond bond = __instance.GetComponent<CompanionBond>();
+                ZNetView view = bond != null ? __instance.GetComponent<ZNetView>() : null;
                 // Only the owner raises the health, and only for companions that have a
                 // CompanionBond.
                 if (view == null || !view.IsValid() || !view.IsOwner()) return;
-                float factor = BondRanks.HealthFactor(CompanionBond.RankOf(quality));
+                float factor = BondRanks.HealthFactor(CompanionBond.RankOf(bond));
                 // A factor of 1 or less leaves the health the original just set.
                 if (factor <= 1f) return;
                 // Scales the max health the original SetupMaxHealth just set.
@@ -340,9 +340,9 @@ namespace JalveVio.Creatures.Patches
                 Humanoid attacker = s_character(__instance);
                 // Players never get the bonus. It multiplies the level damage factor the original
                 // computed.
-                CompanionBond quality = attacker != null && !attacker.IsPlayer() ? attacker.GetComponent<CompanionBond>() : null;
-                if (quality == null) return;
-                __result *= BondRanks.DamageFactor(CompanionBond.RankOf(quality));
+                CompanionBond bond = attacker != null && !attacker.IsPlayer() ? attacker.GetComponent<CompanionBond>() : null;
+                if (bond == null) return;
+                __result *= BondRanks.DamageFactor(CompanionBond.RankOf(bond));
             }
             catch (Exception e) { CreatureFactory.Warn("bond damage", "A companion's bond could not raise its damage: " + e.Message); }
         }
