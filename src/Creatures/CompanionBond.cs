@@ -398,8 +398,7 @@ internal sealed class CompanionBond : MonoBehaviour
         // With no visible renderer, a one-unit box at the companion's centre is used.
         if (sum == null) return new Bounds(_character.GetCenterPoint(), Vector3.one);
 
-        Bounds local = sum.Value;
-        return local;
+        return sum.Value;
     }
 
     // Looked up once and parented per companion.

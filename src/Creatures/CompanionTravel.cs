@@ -498,7 +498,7 @@ internal sealed class CompanionTravel : MonoBehaviour
                 colliders.Add(collider);
 
         Vector3? mast = ship.m_mastObject != null
-            ? (Vector3?)deck.InverseTransformPoint(ship.m_mastObject.transform.position) : null;
+            ? deck.InverseTransformPoint(ship.m_mastObject.transform.position) : null;
 
         const float Step = 0.3f;
         Dictionary<Vector2Int, float> heights = new();

@@ -365,7 +365,7 @@ namespace JalveVio.Creatures
             // Without a main renderer from LevelEffects, the skinned mesh with the largest bounds,
             // inactive ones included, is taken as the body.
             Renderer body = levels != null && levels.m_mainRender != null
-                ? (Renderer)levels.m_mainRender
+                ? levels.m_mainRender
                 : clone.GetComponentsInChildren<SkinnedMeshRenderer>(true).OrderByDescending(r => r.bounds.size.sqrMagnitude).FirstOrDefault();
             if (body == null) return;
             Material[] mats = body.sharedMaterials;
