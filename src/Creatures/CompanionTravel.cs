@@ -701,7 +701,7 @@ internal sealed class CompanionTravel : MonoBehaviour
             else if (!travel.IsOwner)
                 travel._nview.ClaimOwnership();
 
-            float side = 180f + (index % 2 == 0 ? 1f : -1f) * BoardRange * ((index + 1) / 2);
+            float side = 180f + (index % 2 == 0 ? 1f : -1f) * 25f * ((index + 1) / 2);
             // The first four companions land 1.5 m from the target, the next four 2 m, and so on.
             Vector3 offset = rotation * Quaternion.Euler(0f, side, 0f) * Vector3.forward *
                              (1.5f + 0.5f * (index / 4));
