@@ -69,7 +69,7 @@ namespace JalveVio.Creatures
                 "Devoted and higher companions glow, and Fierce and Legendary ones give off sparks.");
             _travelBoats = config.Bind("Companions - Travel", "Boats", true,
                 "A companion following you climbs aboard when you board a ship, rides on deck, and jumps off beside you when you step off.");
-            // The 30 m is fixed text in the description. It is not a bound setting.
+            // The 30 m in the description is PortalRange, fixed in code. It is not a bound setting.
             _travelPortals = config.Bind("Companions - Travel", "Portals", true,
                 $"Companions following you within {CompanionTravel.PortalRange:0} m go through portals with you.");
             _healDelay = config.Bind("Companions - Healing", "SecondsOutOfCombat", 10f,
