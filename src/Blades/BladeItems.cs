@@ -186,45 +186,45 @@ namespace JalveVio.Blades
             AddBlade(hand.transform, LeftBlade, swordModel, new Vector3(0.12f, 0f, 0f));
 
             var shared = item.m_itemData.m_shared;
-            var glaive = swordItem.m_itemData.m_shared;
+            var swordShared = swordItem.m_itemData.m_shared;
 
             SetStats(shared, def);
             shared.m_attachOverride = ItemDrop.ItemData.ItemType.OneHandedWeapon;
 
             // Durability from the vanilla sword.
-            shared.m_maxDurability = glaive.m_maxDurability;
-            shared.m_durabilityPerLevel = glaive.m_durabilityPerLevel;
+            shared.m_maxDurability = swordShared.m_maxDurability;
+            shared.m_durabilityPerLevel = swordShared.m_durabilityPerLevel;
             // A fixed force for every twinblade, not the sword's.
             shared.m_attackForce = 30f;
 
             // Hit and block effects from the vanilla sword.
-            shared.m_hitEffect = glaive.m_hitEffect;
-            shared.m_hitTerrainEffect = glaive.m_hitTerrainEffect;
-            shared.m_blockEffect = glaive.m_blockEffect;
+            shared.m_hitEffect = swordShared.m_hitEffect;
+            shared.m_hitTerrainEffect = swordShared.m_hitTerrainEffect;
+            shared.m_blockEffect = swordShared.m_blockEffect;
 
             // Attack effects are copied only when both items have that attack.
-            if (shared.m_attack != null && glaive.m_attack != null)
+            if (shared.m_attack != null && swordShared.m_attack != null)
             {
-                shared.m_attack.m_hitEffect = glaive.m_attack.m_hitEffect;
-                shared.m_attack.m_hitTerrainEffect = glaive.m_attack.m_hitTerrainEffect;
+                shared.m_attack.m_hitEffect = swordShared.m_attack.m_hitEffect;
+                shared.m_attack.m_hitTerrainEffect = swordShared.m_attack.m_hitTerrainEffect;
             }
 
-            if (shared.m_secondaryAttack != null && glaive.m_secondaryAttack != null)
+            if (shared.m_secondaryAttack != null && swordShared.m_secondaryAttack != null)
             {
-                shared.m_secondaryAttack.m_hitEffect = glaive.m_secondaryAttack.m_hitEffect;
-                shared.m_secondaryAttack.m_hitTerrainEffect = glaive.m_secondaryAttack.m_hitTerrainEffect;
+                shared.m_secondaryAttack.m_hitEffect = swordShared.m_secondaryAttack.m_hitEffect;
+                shared.m_secondaryAttack.m_hitTerrainEffect = swordShared.m_secondaryAttack.m_hitTerrainEffect;
             }
 
             // The sword's icon, crossed with its mirror image.
             try
             {
                 // Only the sword's first icon is used; the blade gets a single icon.
-                if (glaive.m_icons != null && glaive.m_icons.Length > 0)
-                    shared.m_icons = new[] { CrossedIcon(glaive.m_icons[0], def) };
+                if (swordShared.m_icons != null && swordShared.m_icons.Length > 0)
+                    shared.m_icons = new[] { CrossedIcon(swordShared.m_icons[0], def) };
             }
             catch (Exception ex)
             {
-                shared.m_icons = glaive.m_icons;
+                shared.m_icons = swordShared.m_icons;
                 Warn(def.Id + " icon", "Could not draw the icon for " + def.Name + ", so it shows the " + def.Sword + " icon (" + ex.Message + ").");
             }
 
