@@ -309,32 +309,32 @@ namespace JalveVio.Blades
             // Pixels are read row by row, so pixel (x, y) is at y * width + x, and its mirror is
             // at column width - 1 - x.
             var pixels = TextureTools.ReadPixels(source.texture, source.textureRect, out var width, out var height);
-            var out_ = new Color32[pixels.Length];
+            var crossed = new Color32[pixels.Length];
 
             for (var y = 0; y < height; y++)
             {
                 for (var x = 0; x < width; x++)
                 {
-                    var page = (Color)pixels[(y * width) + x];
+                    var icon = (Color)pixels[(y * width) + x];
                     var mirror = (Color)pixels[(y * width) + (width - 1 - x)];
                     // Only RGB is dimmed; the mirror's alpha is kept.
                     mirror *= new Color(0.8f, 0.8f, 0.8f, 1f);
 
                     // The icon is drawn over its mirror. Example: icon alpha 0.5 over mirror alpha
                     // 1 gives alpha 1 and an even mix of the two colours.
-                    var alpha = page.a + (mirror.a * (1f - page.a));
+                    var alpha = icon.a + (mirror.a * (1f - icon.a));
                     // Where both are transparent, alpha is 0, and Color.clear avoids dividing by
                     // zero.
-                    var color = alpha > 0f ? (page * page.a + mirror * mirror.a * (1f - page.a)) / alpha : Color.clear;
+                    var color = alpha > 0f ? (icon * icon.a + mirror * mirror.a * (1f - icon.a)) / alpha : Color.clear;
                     // The multiplications above also scaled the alpha channel, so the composited
                     // alpha is written back.
                     color.a = alpha;
 
-                    out_[(y * width) + x] = color;
+                    crossed[(y * width) + x] = color;
                 }
             }
 
-            var texture = TextureTools.FromPixels(out_, width, height, false);
+            var texture = TextureTools.FromPixels(crossed, width, height, false);
             texture.name = source.name + "_" + def.ConfigKey;
 
             var sprite = Sprite.Create(texture, new Rect(0f, 0f, width, height), new Vector2(0.5f, 0.5f), source.pixelsPerUnit);
