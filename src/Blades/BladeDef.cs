@@ -14,5 +14,5 @@ internal sealed class BladeDef
     /// Id must be longer than the prefix. For example, ValneToBlades_IronGreatsword gives
     /// IronGreatsword, and a shorter Id throws.
     /// </summary>
-    internal string ConfigKey => Id.Substring("ValneToBlades_".Length);
+    internal string ConfigKey => Id.Substring(BladeContent.IdPrefix.Length);
 }

@@ -160,7 +160,7 @@ namespace JalveVio.Blades
                 return null;
             }
 
-            var item = CloneItem(find, "AxeBerzerkr", def);
+            var item = CloneItem(find, BladeContent.TwinbladeSource, def);
             if (item == null)
                 return null;
 
@@ -233,7 +233,7 @@ namespace JalveVio.Blades
 
         private static ItemDrop BuildGreatsword(BladeDef def, Func<string, GameObject> find)
         {
-            var item = CloneItem(find, "THSwordKrom", def);
+            var item = CloneItem(find, BladeContent.GreatswordSource, def);
             if (item == null)
                 return null;
 
@@ -259,7 +259,7 @@ namespace JalveVio.Blades
             shared.m_damages = new HitData.DamageTypes { m_slash = def.Slash, m_spirit = def.Spirit };
             // Spirit gains per level only if the blade has base spirit. With m_maxQuality 4 there
             // are three upgrades, so 6 slash per level adds 18 over the base.
-            shared.m_damagesPerLevel = new HitData.DamageTypes { m_slash = 6f, m_spirit = def.Spirit > 0f ? 5f : 0f };
+            shared.m_damagesPerLevel = new HitData.DamageTypes { m_slash = BladeContent.SlashPerLevel, m_spirit = def.Spirit > 0f ? BladeContent.SpiritPerLevel : 0f };
             shared.m_blockPower = def.Block;
             // Block power does not rise with upgrades.
             shared.m_blockPowerPerLevel = 0f;
@@ -468,7 +468,7 @@ namespace JalveVio.Blades
             // $piece_forge. A null station means the recipe needs no station.
             var forge = db.m_recipes
                 .Select(r => r != null ? r.m_craftingStation : null)
-                .FirstOrDefault(s => s != null && s.m_name == "$piece_forge");
+                .FirstOrDefault(s => s != null && s.m_name == BladeContent.Forge);
             if (forge == null)
                 Warn("forge", "The forge was not found; the blades can be crafted without one.");
 
