@@ -35,7 +35,7 @@ namespace JalveVio.Blades
         {
             new Terminal.ConsoleCommand(Command,
                 "Photographs your equipped twinblades drawn and sheathed, and logs where the swords sit (JalveVio debug).",
-                _ => Run(_.Context));
+                args => Run(args.Context));
         }
 
         private static void Run(Terminal terminal)
@@ -211,7 +211,7 @@ namespace JalveVio.Blades
             // -1) would put the camera about 2.4 m away.
             Vector3 position = target + body.TransformDirection(localDirection.normalized) * Distance;
             var go = new GameObject("ValneTo_DebugCamera");
-            RenderTexture target2 = null;
+            RenderTexture renderTexture = null;
             Texture2D image = null;
             RenderTexture previous = RenderTexture.active;
             try
@@ -240,20 +240,20 @@ namespace JalveVio.Blades
                 light.type = LightType.Point;
                 light.range = 6f;
                 light.intensity = 1.6f;
-                target2 = new RenderTexture(ImageSize, ImageSize, 24, RenderTextureFormat.ARGB32);
-                camera.targetTexture = target2;
+                renderTexture = new RenderTexture(ImageSize, ImageSize, 24, RenderTextureFormat.ARGB32);
+                camera.targetTexture = renderTexture;
                 camera.Render();
                 // Destroy is deferred to the end of the frame, so the light is switched off now to
                 // stop it lighting the scene after the shot.
                 light.enabled = false;
                 // ReadPixels reads from the active render texture. The previous one is restored in
                 // finally.
-                RenderTexture.active = target2;
+                RenderTexture.active = renderTexture;
                 image = new Texture2D(ImageSize, ImageSize, TextureFormat.RGB24, false);
                 image.ReadPixels(new Rect(0f, 0f, ImageSize, ImageSize), 0, 0);
                 image.Apply();
                 File.WriteAllBytes(Path.Combine(folder, name + ".png"), image.EncodeToPNG());
-                // The texture is detached here because target2 is released and destroyed in
+                // The texture is detached here because renderTexture is released and destroyed in
                 // finally.
                 camera.targetTexture = null;
             }
@@ -261,10 +261,10 @@ namespace JalveVio.Blades
             {
                 RenderTexture.active = previous;
                 UnityEngine.Object.Destroy(go);
-                if (target2 != null)
+                if (renderTexture != null)
                 {
-                    target2.Release();
-                    UnityEngine.Object.Destroy(target2);
+                    renderTexture.Release();
+                    UnityEngine.Object.Destroy(renderTexture);
                 }
                 if (image != null)
                 {
