@@ -170,16 +170,16 @@ namespace JalveVio.Blades
             report.AppendLine($"Attached to joint '{(joint != null ? joint.name : "none")}' at {Local(body, instance.transform.position)}");
             foreach (Transform child in instance.transform)
             {
-                if (!BladeVisuals.SwordAxes(child, out Vector3 direction, out Vector3 flat, out float spread))
+                if (!BladeVisuals.SwordAxes(child, out Vector3 direction, out Vector3 flat, out float length))
                 {
                     report.AppendLine($"  {child.name}: no sword mesh found");
                     continue;
                 }
                 Vector3 grip = child.position;
                 report.AppendLine(
-                    $"  {child.name}: grip {Local(body, grip)}, tip {Local(body, grip + direction * spread)}, "
+                    $"  {child.name}: grip {Local(body, grip)}, tip {Local(body, grip + direction * length)}, "
                     + $"blade direction {LocalDir(body, direction)}, flat side faces {LocalDir(body, flat)}, "
-                    + $"grip-to-tip {spread:0.00} m, angle from straight down {Vector3.Angle(direction, -body.up):0} deg");
+                    + $"grip-to-tip {length:0.00} m, angle from straight down {Vector3.Angle(direction, -body.up):0} deg");
             }
             if (joint != null && BladeVisuals.BackFrame(equipment, joint, out Vector3 backRight, out Vector3 backUp, out Vector3 backForward, out Vector3 backCross))
             {

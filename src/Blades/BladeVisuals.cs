@@ -43,11 +43,11 @@ namespace JalveVio.Blades
         /// flat side along the thinnest axis, and the grip-to-tip length. False when the holder has
         /// no mesh.
         /// </summary>
-        internal static bool SwordAxes(Transform child, out Vector3 direction, out Vector3 flat, out float spread)
+        internal static bool SwordAxes(Transform child, out Vector3 direction, out Vector3 flat, out float length)
         {
             direction = Vector3.zero;
             flat = Vector3.zero;
-            spread = 0f;
+            length = 0f;
             MeshFilter filter = child.GetComponentInChildren<MeshFilter>(true);
             if (filter == null || filter.sharedMesh == null)
             {
@@ -78,7 +78,7 @@ namespace JalveVio.Blades
             Vector3 side = Vector3.zero;
             side[thinnest] = 1f;
             flat = mesh.TransformDirection(side).normalized;
-            spread = Vector3.Distance(grip, tip);
+            length = Vector3.Distance(grip, tip);
             return true;
         }
 
