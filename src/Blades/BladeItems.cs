@@ -61,19 +61,19 @@ namespace JalveVio.Blades
 
             EnsureBuilt(db.GetItemPrefab);
 
-            var add = false;
+            var added = false;
             foreach (var item in s_items.Values.Where(i => i != null))
             {
                 if (!db.m_items.Contains(item.gameObject))
                 {
                     db.m_items.Add(item.gameObject);
-                    add = true;
+                    added = true;
                 }
             }
 
             // UpdateRegisters runs only when an item was added, so the game's lookups include the
             // new prefabs.
-            if (add)
+            if (added)
                 s_updateRegisters.Invoke(db, null);
 
             // Runs on every call, even when nothing was added, so changed recipe settings take
